@@ -1,0 +1,92 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+using SnooperPlugin.Interface;
+using Maintenance;
+
+namespace Plugin.FileRename
+{
+    /// <summary>
+    /// FileRename plugin
+    /// </summary>
+    public class FileRename : StandardPlugin
+    {
+        /// <summary>
+        /// Return information about the plugin
+        /// </summary>
+        /// <returns>Information about the plugin</returns>
+        public override ProgInfo Info()
+        {
+            ProgInfo ret = new ProgInfo
+            {
+                Description = "Renames a recording",
+                Name = "File rename",
+                Version = Assembly.GetExecutingAssembly().GetName().Version.ToString()
+            };
+            return ret;
+        }
+
+        /// <summary>
+        /// Configure method to display configuration dialog
+        /// </summary>
+        public override void Configure()
+        {
+            frmConfigure frmConfigure = new frmConfigure();
+            frmConfigure.ShowDialog();
+        }
+
+        /// <summary>
+        /// Called from Snooper when the file is complete
+        /// </summary>
+        public override void RecordingDone(ref string finalFilename, bool discarded)
+        {
+            // The base handler runs first, before any rename, and sees the name as it came in.
+            base.RecordingDone(ref finalFilename, discarded);
+            if (discarded == false)
+            {
+                if (File.Exists(finalFilename))
+                {
+                    string filename = System.IO.Path.GetFileName(finalFilename);
+                    string dir      = System.IO.Path.GetDirectoryName(finalFilename);
+
+                    Settings settings = new Settings();
+                    string nf = settings.NewFilename;
+                    // The pattern is expanded against the full original path, then placed in the
+                    // recording's own folder, so the rename never moves the file elsewhere.
+                    nf = Maintenance.ExpandVariable.Expand(nf, finalFilename);
+                    nf = Path.Combine(dir, nf);
+                    if (File.Exists(nf))
+                    {
+                        if (settings.OverWrite)
+                        {
+                            // The existing file is deleted before the move because File.Move
+                            // throws when the destination exists; if the move then fails, the old
+                            // target is already gone.
+                            File.Delete(nf);
+                            File.Move(finalFilename, nf);
+                            LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, nf));
+                            // Writing back through the ref parameter hands the new path to the
+                            // caller; on any skipped branch the caller keeps the original name.
+                            finalFilename = nf;
+                        }
+                        else
+                        {
+                            // Without OverWrite the recording is left under its original name and
+                            // only a warning is logged.
+                            LogManager.Instance.LogMessage("WARNING", string.Format("[Plugin.FileRename] File already exist {0}", nf));
+
+                        }
+                    }
+                    else
+                    {
+                        File.Move(finalFilename, nf);
+                        LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, nf));
+                        finalFilename = nf;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -118,7 +118,7 @@ namespace AudioTools
         {
             var sdata = new short[data.Length / 2];
             int i = 0;
-            for (int p = 0; p < data.Length; p += 2)
+            for (int p = 0; p + 1 < data.Length; p += 2)
             {
                 // The low byte comes first. For example, bytes 0x34, 0x12 become 0x1234. An odd
                 // trailing byte is ignored.

@@ -72,10 +72,12 @@ namespace WcfProvider
         /// <summary>
         /// Start WCF Host Service (listener on port) 
         /// </summary>
-        public void StartWcfService(int port, bool useWindowAuthentication, ILogHandler logHandler, int maxConnections = 20)
+        public void StartWcfService(int port, bool useWindowAuthentication, ILogHandler logHandler, int maxConnections = 20, ICommandHandler commandHandler = null)
         { 
             // Assign log handler
             SnooperWcfService.SetLogHandler(logHandler);
+            // Assign what executes the clients' commands
+            SnooperWcfService.SetCommandHandler(commandHandler);
 
             // Start service
             StartWcfServiceThread(port, useWindowAuthentication, maxConnections);
@@ -121,8 +123,9 @@ namespace WcfProvider
             }
             // Add service endpoint
             this.host.AddServiceEndpoint(typeof(IProvider), tcpBinding, tcpaddress);
-            // Start Metadata exchange for NetTcp
-            this.host.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexTcpBinding(), "mex");
+            // Start Metadata exchange for NetTcp (on its own listener, so only where the port can be shared; Mono can't)
+            if (Type.GetType("Mono.Runtime") == null)
+                this.host.AddServiceEndpoint(typeof(IMetadataExchange), MetadataExchangeBindings.CreateMexTcpBinding(), "mex");
 
             this.host.Faulted += new EventHandler(host_Faulted);
             this.host.Closed += new EventHandler(host_Closed);
@@ -232,6 +235,13 @@ namespace WcfProvider
             loghandler = log;
         }
 
+        static ICommandHandler commandhandler;
+        // Set static command handler
+        internal static void SetCommandHandler(ICommandHandler handler)
+        {
+            commandhandler = handler;
+        }
+
         // Publish snooper event info to subscribers
         private void PublishEventInfo(string eventType, string eventInfo)
         {
@@ -308,6 +318,9 @@ namespace WcfProvider
             MessageProperties prop = context.IncomingMessageProperties;
             RemoteEndpointMessageProperty endpoint =
                 prop[RemoteEndpointMessageProperty.Name] as RemoteEndpointMessageProperty;
+            // Without that property (Mono's net.tcp) the calling channel's remote address holds the IP
+            if (endpoint == null)
+                return context.Channel.RemoteAddress.Uri.Host;
             string address = endpoint.Address;
             return address;
         }
@@ -341,7 +354,9 @@ namespace WcfProvider
         // Execute command
         public string Command(string command)
         {
-            return null;
+            if (commandhandler == null)
+                return null;
+            return commandhandler.Execute(command);
         }
 
 
@@ -363,5 +378,13 @@ namespace WcfProvider
 	public interface ILogHandler
 	{
 		void Log(string typ, string message);
+	}
+
+	/// <summary>
+	/// Executes the commands clients send, in the program hosting the service
+	/// </summary>
+	public interface ICommandHandler
+	{
+		string Execute(string command);
 	}
 }

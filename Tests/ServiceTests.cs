@@ -1,0 +1,53 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.ServiceProcess;
+using System.Threading;
+using Maintenance;
+using ServiceExecuter;
+using Xunit;
+
+namespace Tests
+{
+    public class ServiceTests
+    {
+        static readonly string Here = AppDomain.CurrentDomain.BaseDirectory;
+        static readonly string Log = Path.Combine(Here, "snpr.log");
+
+        static bool LogSays(string text)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(200))
+                if (File.Exists(Log) && File.ReadAllText(Log).Contains(text)) return true;
+            return false;
+        }
+
+        [Fact]
+        public void ServiceStartsTheProgramAndClosesItThroughThePipe()
+        {
+            File.Delete(Log);
+            string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
+            Process.Start("mono-service", string.Format("-l:{0} {1}", lockFile, Path.Combine(Here, "ServiceExecuter.exe"))).WaitForExit();
+            Assert.True(LogSays("[INFO] snpr listening on pipe SnooperProPipe"));
+            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_SnooperProPipe")));
+
+            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            Assert.True(LogSays("[INFO] snpr read from pipe: close"));
+            Assert.True(LogSays("[INFO] snpr closed"));
+        }
+
+        [Fact]
+        public void InstallerAccountGetsLocalDomainWhenItHasNone()
+        {
+            var ini = new IniFile(Path.Combine(Here, "snpr.ini"));
+            ini.Write("SERVICE", "Username", "recorder");
+            ini.Write("SERVICE", "Password", "secret");
+            var process = new MyServiceInstaller().Installers.OfType<ServiceProcessInstaller>().Single();
+            Assert.Equal(@".\recorder", process.Username);
+            Assert.Equal("secret", process.Password);
+
+            ini.Write("SERVICE", "Username", @"OFFICE\recorder");
+            Assert.Equal(@"OFFICE\recorder", new MyServiceInstaller().Installers.OfType<ServiceProcessInstaller>().Single().Username);
+        }
+    }
+}

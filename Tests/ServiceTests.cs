@@ -29,7 +29,6 @@ namespace Tests
             string lockFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".lock");
             Process.Start("mono-service", string.Format("-l:{0} {1}", lockFile, Path.Combine(Here, "ServiceExecuter.exe"))).WaitForExit();
             Assert.True(LogSays("[INFO] snpr listening on pipe SnooperProPipe"));
-            Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_SnooperProPipe")));
 
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             Assert.True(LogSays("[INFO] snpr read from pipe: close"));

@@ -19,13 +19,7 @@
 /* PCM out of one MP3 byte at most: 1152 samples of 2 channels from a 96-byte frame is 48 */
 #define MAX_RATIO 64
 
-#pragma pack(push, 2)
-typedef struct {
-    uint16_t wFormatTag, nChannels;
-    uint32_t nSamplesPerSec, nAvgBytesPerSec;
-    uint16_t nBlockAlign, wBitsPerSample, cbSize;
-} WAVEFORMATEX;
-#pragma pack(pop)
+#include "../mmreg.h"
 
 typedef struct {
     uint32_t cbStruct, fdwStatus;

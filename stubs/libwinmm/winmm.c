@@ -21,13 +21,7 @@
 #define TIME_BYTES 4
 #define MAX_QUEUED 256
 
-#pragma pack(push, 2)
-typedef struct {
-    uint16_t wFormatTag, nChannels;
-    uint32_t nSamplesPerSec, nAvgBytesPerSec;
-    uint16_t nBlockAlign, wBitsPerSample, cbSize;
-} WAVEFORMATEX;
-#pragma pack(pop)
+#include "../mmreg.h"
 
 typedef struct WAVEHDR {
     char *lpData;

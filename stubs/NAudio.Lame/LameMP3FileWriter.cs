@@ -8,7 +8,7 @@ using NAudio.Wave;
 namespace NAudio.Lame
 {
     /// <summary>
-    /// Write-only stream that encodes 16-bit PCM written to it into an MP3 file
+    /// Write-only stream that encodes the 16-bit PCM written to it into an MP3 file
     /// </summary>
     public class LameMP3FileWriter : Stream
     {
@@ -35,8 +35,6 @@ namespace NAudio.Lame
         /// <param name="bitRate">Bitrate in kbps</param>
         public LameMP3FileWriter(string filename, WaveFormat format, int bitRate)
         {
-            if (format.Encoding != WaveFormatEncoding.Pcm || format.BitsPerSample != 16)
-                throw new ArgumentException("Only 16-bit PCM can be encoded", "format");
             this.format = format;
             gf = lame_init();
             lame_set_in_samplerate(gf, format.SampleRate);

@@ -65,6 +65,7 @@ namespace Tests
             Next(log);
             IProvider client = Connect();
             client.Subscribe("all");
+            client.Command("sync");
             Assert.StartsWith("REMOTE SERVICE: Client with IP address 127.0.0.1 and sessionId=", Next(log));
 
             SnooperWcfHost.Instance.BrodcastEventInfo("RECORDING", "started");

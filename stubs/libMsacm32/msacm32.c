@@ -51,7 +51,7 @@ static void pcm_format(const WAVEFORMATEX *src, WAVEFORMATEX *dst)
 
 int acmFormatSuggest(intptr_t had, WAVEFORMATEX *src, WAVEFORMATEX *dst, uint32_t cbwfxDst, uint32_t flags)
 {
-    if (src == NULL || dst == NULL || cbwfxDst < sizeof(WAVEFORMATEX) - 2) return MMSYSERR_INVALPARAM;
+    if (src == NULL || dst == NULL || cbwfxDst < sizeof(WAVEFORMATEX)) return MMSYSERR_INVALPARAM;
     if (src->wFormatTag != WAVE_FORMAT_MPEGLAYER3) return ACMERR_NOTPOSSIBLE;
     pcm_format(src, dst);
     return MMSYSERR_NOERROR;

@@ -58,6 +58,12 @@ namespace Tests
             var range = new MinMxPoint { Min = mp3.Min(), Max = mp3.Max() };
             Assert.InRange(range.Max, 11000, 13500);
             Assert.InRange(range.Min, -13500, -11000);
+
+            // Other sample sizes are converted to 16 bit
+            string wide = Path.Combine(dir, "24.wav");
+            using (var writer = new WaveFileWriter(wide, new WaveFormat(8000, 24, 1)))
+                writer.Write(new byte[] { 0x56, 0x34, 0x12, 0xAA, 0xCB, 0xED }, 0, 6);
+            Assert.Equal(new short[] { 0x1234, -0x1234 }, AudioHelper.WavFileToPcm(wide));
         }
 
         static byte[] Id3Tag(byte fill)
@@ -103,6 +109,16 @@ namespace Tests
 
             audio.Normalize(0.5f);
             Assert.Equal(new short[] { -16384, 16384 }, audio.PcmData);
+
+            // Stereo: durations count frames, and whole frames are cut so the channels stay apart
+            Func<int, short[]> frames = n => Enumerable.Range(0, n).SelectMany(i => new short[] { 10000, -10000 }).ToArray();
+            short[] first = frames(100);
+            first[199] = 0;
+            var stereo = new AudioHelper(Wav("st.wav", first.Concat(new short[600]).Concat(frames(100)).ToArray(), 1000, 2));
+            stereo.TrimSilence(-40, 250, 50);
+            Assert.Equal(first.Concat(new short[100]).Concat(frames(100)), stereo.PcmData);
+            stereo.TrimEnd(50);
+            Assert.Equal(first.Concat(new short[100]).Concat(frames(50)), stereo.PcmData);
         }
 
         [Fact]
@@ -115,6 +131,14 @@ namespace Tests
             var zeroMean = new short[] { 5, -5 };
             Assert.Equal(0, AudioHelper.RemoveDcOffset(zeroMean));
             Assert.Equal(new short[] { 5, -5 }, zeroMean);
+            var nearFullScale = new short[] { -30000, -30000, 30000, -30000 };
+            Assert.Equal(-15000, AudioHelper.RemoveDcOffset(nearFullScale));
+            Assert.Equal(new short[] { -15000, -15000, 32767, -15000 }, nearFullScale);
+
+            // A pause kept at least as long as the one that is cut ends the trimming
+            audio.PcmData = Enumerable.Repeat((short)10000, 10).Concat(new short[40]).Concat(new short[] { 10000 }).ToArray();
+            Assert.True(Task.Run(() => audio.TrimSilence(-40, 10, 20)).Wait(5000));
+            Assert.Equal(Enumerable.Repeat((short)10000, 10).Concat(new short[20]).Concat(new short[] { 10000 }), audio.PcmData);
 
             audio.PcmData = new short[] { short.MinValue, 100 };
             audio.Normalize(1);
@@ -177,12 +201,16 @@ namespace Tests
             Assert.True(stopped.IsSet);
             Assert.Equal(PlaybackStatus.Stopped, player.Status);
 
-            // Played again, the rest of the data plays to its end
-            stopped.Reset();
-            player.Play();
-            Assert.True(stopped.Wait(5000));
-            Assert.Equal(PlaybackStatus.Stopped, player.Status);
-            Assert.InRange(positions, 3, 60);
+            // Played again, it starts over and plays to its end, and again after the end
+            for (int i = 0; i < 2; i++)
+            {
+                stopped.Reset();
+                player.Play();
+                Assert.Equal(PlaybackStatus.Playing, player.Status);
+                Assert.True(stopped.Wait(5000));
+                Assert.Equal(PlaybackStatus.Stopped, player.Status);
+            }
+            Assert.InRange(positions, 3, 80);
             player.Dispose();
         }
     }

@@ -148,12 +148,13 @@ namespace AudioTools
         public static short RemoveDcOffset(short[] data)
         {
             // The mean is truncated toward zero by the cast. The return value is the offset that
-            // was subtracted, and 0 means the data was left untouched.
+            // was subtracted, and 0 means the data was left untouched. Results beyond the 16-bit
+            // range are clipped rather than wrapped.
             var avg = (short)data.Average(element => (double)element);
             if (avg == 0) return avg;
             for (int i = 0; i < data.Length; i++)
             {
-                data[i] = (short)(data[i] - avg);
+                data[i] = (short)Math.Max(short.MinValue, Math.Min(short.MaxValue, data[i] - avg));
             }
             return avg;
         }
@@ -173,9 +174,9 @@ namespace AudioTools
         {
             var samplerate = GetSampleRate();
 
-            // For example, 44100 Hz and 250 ms give 11025 samples. If this exceeds the length,
-            // limit goes negative and the result is empty.
-            int timerToTrim = (int)Math.Round(samplerate * (durationMs / 1000d));
+            // For example, 44100 Hz and 250 ms give 11025 samples per channel, 22050 in stereo. If
+            // this exceeds the length, limit goes negative and the result is empty.
+            int timerToTrim = (int)Math.Round(samplerate * (durationMs / 1000d)) * GetChannels();
 
             var limit = PcmData.Length - timerToTrim;
 
@@ -185,11 +186,15 @@ namespace AudioTools
         public void TrimSilence(int noiseLevel, double durationMs, double shortenTo = 0)
         {
             var sampleRate = GetSampleRate();
-            // The minimum length of a quiet run, in samples, before it is cut.
-            var sampleToTrimTo = (int)Math.Round(sampleRate * (durationMs / 1000d)); // Convert
+            var channels = GetChannels();
+            // The minimum length of a quiet run, in samples of all channels, before it is cut.
+            var sampleToTrimTo = (int)Math.Round(sampleRate * (durationMs / 1000d)) * channels; // Convert
             // The number of samples left at the end of each cut run, so a pause is shortened
             // rather than removed.
-            var shortenToSampleCount = (int)Math.Round(sampleRate * (shortenTo / 1000d));
+            var shortenToSampleCount = (int)Math.Round(sampleRate * (shortenTo / 1000d)) * channels;
+            // A run must be longer than what is kept, even once cut to whole frames, or it would
+            // be found and cut again forever.
+            sampleToTrimTo = Math.Max(sampleToTrimTo, shortenToSampleCount + 2 * channels - 1);
 
             bool isTrimmed = true;
             // Each pass rescans from the start and cuts at most one run. The loop ends once no run
@@ -232,6 +237,9 @@ namespace AudioTools
                 if (sampleCounter >= sampleToTrimTo)
                 {
                     if (stopvalue == -1) stopvalue = PcmData.Length - 1;
+                    // Whole frames only, so the channels keep their places after the cut.
+                    startvalue = (startvalue + channels - 1) / channels * channels;
+                    stopvalue = (stopvalue + 1) / channels * channels - 1;
                     // For example, a quiet run at 1000..4999 with 500 samples kept removes
                     // 1000..4499.
                     PcmData = PcmData.Where((element, i) => i < startvalue || i > stopvalue - shortenToSampleCount).ToArray();
@@ -256,6 +264,11 @@ namespace AudioTools
                 samplerate = WavInfo(Filename).Samplerate;
             }
             return samplerate;
+        }
+
+        private int GetChannels()
+        {
+            return IsMp3 ? MP3Info(Filename).Channels : WavInfo(Filename).Channels;
         }
 
         public void Normalize(float scale)
@@ -303,18 +316,26 @@ namespace AudioTools
         }
 
         /// <summary>
-        /// Reads a WAV file as 16-bit pcm samples
+        /// Reads a WAV file as 16-bit pcm samples; 8, 24 and 32-bit and float files are converted
         /// </summary>
         public static short[] WavFileToPcm(string filename)
         {
             using (WaveFileReader reader = new WaveFileReader(filename))
             {
+                IWaveProvider source = reader;
+                WaveFormat format = reader.WaveFormat;
+                if (format.BitsPerSample != 16)
+                {
+                    // Anything but float, extensible files included, is read as plain PCM
+                    if (format.Encoding != WaveFormatEncoding.IeeeFloat) format = new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels);
+                    source = new SampleToWaveProvider16(new RawSourceWaveStream(reader, format).ToSampleProvider());
+                }
                 byte[] bytes = new byte[4096];
                 using (MemoryStream convertedMediaStream = new MemoryStream())
                 {
                     while (true)
                     {
-                        int lBytesRead = reader.Read(bytes, 0, bytes.Length);
+                        int lBytesRead = source.Read(bytes, 0, bytes.Length);
                         if (lBytesRead == 0) break; //end of wav data)
                         convertedMediaStream.Write(bytes, 0, lBytesRead);
                     }

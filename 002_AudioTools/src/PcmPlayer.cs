@@ -50,7 +50,8 @@ namespace AudioTools
         private void waveOut_PlaybackStopped(object sender, StoppedEventArgs e)
         {
             // This fires both for Stop() and for reaching the end of the data. It also fires after
-            // an error, which arrives in e.Exception.
+            // an error, which arrives in e.Exception. Position updates end with it.
+            timer.Enabled = false;
             if (OnPlaybackStopped != null) OnPlaybackStopped();
         }
 
@@ -84,6 +85,8 @@ namespace AudioTools
             }
             if (waveOut.PlaybackState == PlaybackState.Stopped)
             {
+                // A stopped player, by Stop or at the end of the data, plays again from the start.
+                provider.Position = 0;
                 waveOut.Play();
                 timer.Enabled = true;
             }

@@ -36,6 +36,32 @@ namespace Tests
         }
 
         [Fact]
+        public void ProgramIsEndedWhenItDoesNotListenOnThePipe()
+        {
+            // In place of snpr.exe, a program that never opens the pipe
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            File.Copy(Path.Combine(Here, "ServiceExecuter.exe"), Path.Combine(dir, "ServiceExecuter.exe"));
+            string pidFile = Path.Combine(dir, "pid");
+            File.WriteAllText(Path.Combine(dir, "snpr.exe"), "#!/bin/sh\necho $$ > " + pidFile + "\nexec sleep 60\n");
+            Process.Start("chmod", "+x " + Path.Combine(dir, "snpr.exe")).WaitForExit();
+            string lockFile = Path.Combine(dir, "service.lock");
+            Process.Start("mono-service", string.Format("-l:{0} {1}", lockFile, Path.Combine(dir, "ServiceExecuter.exe"))).WaitForExit();
+            Assert.True(Until(() => File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith("\n")));
+            string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
+
+            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            // Gone, or a zombie (state Z) not yet reaped
+            Assert.True(Until(() => !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z ")));
+        }
+
+        static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(200))
+                if (done()) return true;
+            return false;
+        }
+
+        [Fact]
         public void InstallerAccountGetsLocalDomainWhenItHasNone()
         {
             var ini = new IniFile(Path.Combine(Here, "snpr.ini"));

@@ -55,13 +55,19 @@ namespace ServiceExecuter
 
         /// <summary>
         /// Asks the program to close over the pipe first, gives it 4 seconds to finish, then ends
-        /// the process either way.
+        /// the process either way, also when the pipe can't be reached.
         /// </summary>
         private void CloseProgram()
         {
-            CloseSnooper();
-            Thread.Sleep(4000);
-            p.Kill();
+            try
+            {
+                CloseSnooper();
+                Thread.Sleep(4000);
+            }
+            finally
+            {
+                p.Kill();
+            }
         }
 
         private void CloseSnooper()
@@ -72,13 +78,15 @@ namespace ServiceExecuter
         {
             // Pipe on the local machine, write-only; Connect waits up to 2000 ms for the program's
             // end of the pipe before throwing.
-            NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "SnooperProPipe", PipeDirection.Out);
-            pipeClient.Connect(2000);
-            // Sent as ASCII bytes with no terminator or length prefix; closing the stream marks
-            // the end of the message.
-            byte[] message = Encoding.ASCII.GetBytes(msg);
-            pipeClient.Write(message, 0, message.Length);
-            pipeClient.Close();
+            using (NamedPipeClientStream pipeClient = new NamedPipeClientStream(".", "SnooperProPipe", PipeDirection.Out))
+            {
+                pipeClient.Connect(2000);
+                // Sent as ASCII bytes with no terminator or length prefix; closing the stream marks
+                // the end of the message.
+                byte[] message = Encoding.ASCII.GetBytes(msg);
+                pipeClient.Write(message, 0, message.Length);
+                pipeClient.Close();
+            }
         }
         private void ExectuteProgram(string filename, string args)
         {

@@ -111,6 +111,17 @@ namespace Tests
         }
 
         [Fact]
+        public void RecordingKeepsItsNameWithoutAPatternOrWithItsOwn()
+        {
+            string file = Recording("rec.wav", "new");
+            plugin.RecordingDone(ref file, false);
+            Save("%FILENAME%%EXTENSION%", true);
+            plugin.RecordingDone(ref file, false);
+            Assert.Equal(Path.Combine(dir, "rec.wav"), file);
+            Assert.Equal("new", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void DiscardedRecordingIsLeftAlone()
         {
             Save("renamed.wav", true);

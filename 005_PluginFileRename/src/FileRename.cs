@@ -56,10 +56,13 @@ namespace Plugin.FileRename
                     // The pattern is expanded against the full original path, then placed in the
                     // recording's own folder, so the rename never moves the file elsewhere.
                     nf = Maintenance.ExpandVariable.Expand(nf, finalFilename);
+                    // Without a pattern (none saved) the recording keeps its name.
+                    if (nf == "") return;
                     nf = Path.Combine(dir, nf);
                     if (File.Exists(nf))
                     {
-                        if (settings.OverWrite)
+                        // A target that is the recording itself is never deleted.
+                        if (settings.OverWrite && nf != finalFilename)
                         {
                             // The existing file is deleted before the move because File.Move
                             // throws when the destination exists; if the move then fails, the old

@@ -280,14 +280,16 @@ namespace WcfProvider
             // Get the callback channel
             callback = OperationContext.Current.GetCallbackChannel<ICallback>();
             LogNewClientIpAddress();
-            // Add subscription delegate
+            // Add subscription delegate, in place of one this client already has
             if (subscription.ToLower().Equals("event_info") || subscription.ToLower().Equals("all"))
             {
+                EventInfoEvent -= eventInfoHandler;
                 eventInfoHandler = new EventInfoEventHandler(PublishEventInfo);
                 EventInfoEvent += eventInfoHandler;
             }
             if (subscription.ToLower().Equals("pcm_data") || subscription.ToLower().Equals("all"))
             {
+                PcmDataEvent -= pcmDataEventHandler;
                 pcmDataEventHandler = new PcmDataEventHandler(PublishPcmData);
                 PcmDataEvent += pcmDataEventHandler;
             }
@@ -325,14 +327,17 @@ namespace WcfProvider
             return address;
         }
 
+        // A client gone without unsubscribing is unsubscribed here
         void Channel_Closed(object sender, EventArgs e)
         {
+            UnSubscribe("all");
             if (loghandler != null)
                 loghandler.Log("REMOTE SERVICE", String.Format("Client with IP address {0} and sessionId={1} disconnected", CurrentIpAddress, sessionId));
         }
 
         void Channel_Faulted(object sender, EventArgs e)
         {
+            UnSubscribe("all");
             if (loghandler != null)
                 loghandler.Log("REMOTE SERVICE", String.Format("Client with IP address {0} and sessionId={1} faulted", CurrentIpAddress, sessionId));
        }

@@ -17,9 +17,7 @@ namespace Tests
 
         static bool LogSays(string text)
         {
-            for (int i = 0; i < 100; i++, Thread.Sleep(200))
-                if (File.Exists(Log) && File.ReadAllText(Log).Contains(text)) return true;
-            return false;
+            return Until(() => File.Exists(Log) && File.ReadAllText(Log).Contains(text));
         }
 
         [Fact]
@@ -52,6 +50,7 @@ namespace Tests
             Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
             // Gone, or a zombie (state Z) not yet reaped
             Assert.True(Until(() => !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z ")));
+            Directory.Delete(dir, true);
         }
 
         static bool Until(Func<bool> done)

@@ -28,7 +28,7 @@ namespace Tests
             Process.Start("mono-service", string.Format("-l:{0} {1}", lockFile, Path.Combine(Here, "ServiceExecuter.exe"))).WaitForExit();
             Assert.True(LogSays("[INFO] snpr listening on pipe SnooperProPipe"));
 
-            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            StopService(lockFile);
             Assert.True(LogSays("[INFO] snpr read from pipe: close"));
             Assert.True(LogSays("[INFO] snpr closed"));
         }
@@ -47,10 +47,19 @@ namespace Tests
             Assert.True(Until(() => File.Exists(pidFile) && File.ReadAllText(pidFile).EndsWith("\n")));
             string stat = "/proc/" + File.ReadAllText(pidFile).Trim() + "/stat";
 
-            Process.Start("kill", "-TERM " + File.ReadAllText(lockFile).Trim()).WaitForExit();
+            StopService(lockFile);
             // Gone, or a zombie (state Z) not yet reaped
             Assert.True(Until(() => !File.Exists(stat) || File.ReadAllText(stat).Contains(") Z ")));
             Directory.Delete(dir, true);
+        }
+
+        // mono-service dies on SIGTERM without calling OnStop until its handler is in place
+        static void StopService(string lockFile)
+        {
+            Assert.True(Until(() => File.Exists(lockFile) && File.ReadAllText(lockFile).Trim() != ""));
+            string pid = File.ReadAllText(lockFile).Trim();
+            Assert.True(Until(() => (Convert.ToInt64(File.ReadLines("/proc/" + pid + "/status").First(l => l.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 1 << 14) != 0));
+            Process.Start("kill", "-TERM " + pid).WaitForExit();
         }
 
         static bool Until(Func<bool> done)

@@ -122,7 +122,7 @@ namespace AudioTools
             {
                 // The low byte comes first. For example, bytes 0x34, 0x12 become 0x1234. An odd
                 // trailing byte is ignored.
-                sdata[i++] = (short)((data[p + 1] << 8) | (data[p + 0]));
+                sdata[i++] = (short)((data[p + 1] << 8) | data[p]);
             }
             return sdata;
         }
@@ -133,9 +133,9 @@ namespace AudioTools
             int i = 0;
             foreach (var element in data)
             {
-                output[i++] = (byte)(element);
+                output[i++] = (byte)element;
                 // The high byte follows the low byte, mirroring GetShortFromBytes.
-                output[i++] = (byte)((element >> 8) & 255); ;
+                output[i++] = (byte)((element >> 8) & 255);
             }
             return output;
         }
@@ -161,11 +161,11 @@ namespace AudioTools
 
         public static double RemoveDcOffset(double[] data)
         {
-            var avg = data.Average(element => (double)element);
+            var avg = data.Average();
             if (avg == 0) return avg;
             for (int i = 0; i < data.Length; i++)
             {
-                data[i] = (double)(data[i] - avg);
+                data[i] = data[i] - avg;
             }
             return avg;
         }
@@ -176,9 +176,9 @@ namespace AudioTools
 
             // For example, 44100 Hz and 250 ms give 11025 samples per channel, 22050 in stereo. If
             // this exceeds the length, limit goes negative and the result is empty.
-            int timerToTrim = (int)Math.Round(samplerate * (durationMs / 1000d)) * GetChannels();
+            int samplesToTrim = (int)Math.Round(samplerate * (durationMs / 1000d)) * GetChannels();
 
-            var limit = PcmData.Length - timerToTrim;
+            var limit = PcmData.Length - samplesToTrim;
 
             PcmData = PcmData.Where((element, i) => i < limit).ToArray();
         }
@@ -188,17 +188,17 @@ namespace AudioTools
             var sampleRate = GetSampleRate();
             var channels = GetChannels();
             // The minimum length of a quiet run, in samples of all channels, before it is cut.
-            var sampleToTrimTo = (int)Math.Round(sampleRate * (durationMs / 1000d)) * channels; // Convert
+            var minQuietSamples = (int)Math.Round(sampleRate * (durationMs / 1000d)) * channels;
             // The number of samples left at the end of each cut run, so a pause is shortened
             // rather than removed.
             var shortenToSampleCount = (int)Math.Round(sampleRate * (shortenTo / 1000d)) * channels;
             // A run must be longer than what is kept, even once cut to whole frames, or it would
             // be found and cut again forever.
-            sampleToTrimTo = Math.Max(sampleToTrimTo, shortenToSampleCount + 2 * channels - 1);
+            minQuietSamples = Math.Max(minQuietSamples, shortenToSampleCount + 2 * channels - 1);
 
             bool isTrimmed = true;
             // Each pass rescans from the start and cuts at most one run. The loop ends once no run
-            // of at least sampleToTrimTo quiet samples remains.
+            // of at least minQuietSamples quiet samples remains.
             while (isTrimmed)
             {
                 int sampleCounter = 0; // Counting sampels while being below noise level
@@ -212,7 +212,7 @@ namespace AudioTools
                     var val = Math.Abs(PcmData[i]);
                     // A zero sample gives log10(0) = -infinity, so it always counts as quiet. With
                     // noiseLevel -40, samples below about 328 in magnitude are quiet.
-                    var dB = 20 * Math.Log10(val / 32767D); // 32767 is the max amplitude for short (16bit)
+                    var dB = 20 * Math.Log10(val / (double)short.MaxValue);
                     if (dB < noiseLevel)
                     {
                         if (sampleCounter == 0) startvalue = i;
@@ -222,7 +222,7 @@ namespace AudioTools
                     {
                         // A louder sample ends the current quiet run. Only the first run that is
                         // long enough is cut in this pass.
-                        if (sampleCounter >= sampleToTrimTo)
+                        if (sampleCounter >= minQuietSamples)
                         {
                             stopvalue = i - 1; // We need to go back 1 sample to get the correct value
                             break;
@@ -234,7 +234,7 @@ namespace AudioTools
 
                 // This also catches a qualifying run that reaches the end of the data without a
                 // loud sample after it.
-                if (sampleCounter >= sampleToTrimTo)
+                if (sampleCounter >= minQuietSamples)
                 {
                     if (stopvalue == -1) stopvalue = PcmData.Length - 1;
                     // Whole frames only, so the channels keep their places after the cut.
@@ -280,15 +280,12 @@ namespace AudioTools
             if (currentMax == 0) return;
             // With scale 1, the loudest sample becomes 32767. For example, a peak of 16384 with
             // scale 0.5 gives a factor of about 1.
-            float maximizeTo = (32767f * scale);
+            float maximizeTo = short.MaxValue * scale;
             float scaleFactor = maximizeTo / currentMax;
 
             for (int i = 0; i < PcmData.Length; i++)
             {
-                var scaled = (PcmData[i] * scaleFactor);
-                var nscaled = (short)Math.Round(scaled);
-
-                PcmData[i] = (short)nscaled;
+                PcmData[i] = (short)Math.Round(PcmData[i] * scaleFactor);
             }
         }
 
@@ -306,9 +303,9 @@ namespace AudioTools
                 {
                     while (true)
                     {
-                        int lBytesRead = reader.Read(bytes, 0, bytes.Length);
-                        if (lBytesRead == 0) break; //end of wav data)
-                        convertedMediaStream.Write(bytes, 0, lBytesRead);
+                        int bytesRead = reader.Read(bytes, 0, bytes.Length);
+                        if (bytesRead == 0) break; // end of the data
+                        convertedMediaStream.Write(bytes, 0, bytesRead);
                     }
                     return GetShortFromBytes(convertedMediaStream.ToArray());
                 }
@@ -335,9 +332,9 @@ namespace AudioTools
                 {
                     while (true)
                     {
-                        int lBytesRead = source.Read(bytes, 0, bytes.Length);
-                        if (lBytesRead == 0) break; //end of wav data)
-                        convertedMediaStream.Write(bytes, 0, lBytesRead);
+                        int bytesRead = source.Read(bytes, 0, bytes.Length);
+                        if (bytesRead == 0) break; // end of the data
+                        convertedMediaStream.Write(bytes, 0, bytesRead);
                     }
                     return GetShortFromBytes(convertedMediaStream.ToArray());
                 }
@@ -351,13 +348,12 @@ namespace AudioTools
             {
                 // The bitrate comes from the first frame only, which is what re-encoding reuses.
                 var frame = reader.ReadNextFrame();
-                var retValue = new Mp3AudioInfo
+                return new Mp3AudioInfo
                 {
                     Channels = reader.Mp3WaveFormat.Channels,
                     MP3BitRate = frame.BitRate,
                     Samplerate = reader.Mp3WaveFormat.SampleRate
                 };
-                return retValue;
             }
         }
 

@@ -146,7 +146,7 @@ namespace AudioTools
 
         public event CurrentPositionDelegate OnCurrentPosition;
 
-        public delegate void CurrentPositionDelegate(long sample);
+        public delegate void CurrentPositionDelegate(long position);
 
         public delegate void PlayerStopDelegate();
 

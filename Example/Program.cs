@@ -65,7 +65,7 @@ namespace Example
 
         class ConsoleHost : ILogHandler, ICommandHandler
         {
-            public void Log(string typ, string message) { Console.WriteLine("[{0}] {1}", typ, message); }
+            public void Log(string type, string message) { Console.WriteLine("[{0}] {1}", type, message); }
             public string Execute(string command) { return "done: " + command; }
         }
 

@@ -24,7 +24,7 @@ namespace Tests
             listener.Stop();
         }
 
-        void ILogHandler.Log(string typ, string message) { log.Add(typ + ": " + message); }
+        void ILogHandler.Log(string type, string message) { log.Add(type + ": " + message); }
         void ICallback.SnooperEvent(string eventType, string eventInfo) { received.Add(eventType + "=" + eventInfo); }
         void ICallback.PcmData(int[] data, int rms) { received.Add("pcm " + string.Join(",", data) + " rms " + rms); }
         string ICommandHandler.Execute(string command) { return "executed " + command; }

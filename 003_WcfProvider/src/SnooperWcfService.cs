@@ -92,7 +92,6 @@ namespace WcfProvider
             StopWcfService();
 
             string tcpaddress = string.Format("net.tcp://localhost:{0}/SnooperService", port);
-            string httpaddress = string.Format("http://localhost:{0}/SnooperService", port);
 
             Uri tcpbaseAddress = new Uri(tcpaddress);
             this.host = new ServiceHost(typeof(SnooperWcfService), tcpbaseAddress);
@@ -103,11 +102,11 @@ namespace WcfProvider
             this.host.Description.Behaviors.Add(metadatabehavior);
 
             // Setup Throttling of the connections
-            ServiceThrottlingBehavior throttingBehavior = new ServiceThrottlingBehavior
+            ServiceThrottlingBehavior throttlingBehavior = new ServiceThrottlingBehavior
             {
                 MaxConcurrentSessions = maxConnections
             };
-            this.host.Description.Behaviors.Add(throttingBehavior);
+            this.host.Description.Behaviors.Add(throttlingBehavior);
 
             // Setup NetTcp 
             var tcpBinding = new NetTcpBinding();
@@ -323,8 +322,7 @@ namespace WcfProvider
             // Without that property (Mono's net.tcp) the calling channel's remote address holds the IP
             if (endpoint == null)
                 return context.Channel.RemoteAddress.Uri.Host;
-            string address = endpoint.Address;
-            return address;
+            return endpoint.Address;
         }
 
         // A client gone without unsubscribing is unsubscribed here
@@ -382,7 +380,7 @@ namespace WcfProvider
 
 	public interface ILogHandler
 	{
-		void Log(string typ, string message);
+		void Log(string type, string message);
 	}
 
 	/// <summary>

@@ -15,7 +15,6 @@ namespace ServiceExecuter
                 // Arguments are joined with no separator, so only a lone "--install" or
                 // "--uninstall" matches; anything else exits with 0.
                 string parameter = string.Concat(args);
-                string mainProgram = System.Reflection.Assembly.GetExecutingAssembly().Location;
                 try
                 {
                     switch (parameter)

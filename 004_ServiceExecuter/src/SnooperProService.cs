@@ -15,7 +15,7 @@ namespace ServiceExecuter
 {
     public class SnooperProService : ServiceBase
     {
-        static Process p;
+        static Process process;
         private IContainer components;
         public SnooperProService()
         {
@@ -37,11 +37,10 @@ namespace ServiceExecuter
         }
         protected override void OnStart(string[] args)
         {
-            string progName = Assembly.GetExecutingAssembly().GetName().Name;
             // snpr.exe must sit beside this service's own executable; a service's working
             // directory is not used to find it.
             string programPath = Path.Combine(AssemblyDirectory, "snpr.exe");
-            ExectuteProgram(programPath, "--service");
+            ExecuteProgram(programPath, "--service");
         }
         protected override void OnStop()
         {
@@ -66,7 +65,7 @@ namespace ServiceExecuter
             }
             finally
             {
-                p.Kill();
+                process.Kill();
             }
         }
 
@@ -88,7 +87,7 @@ namespace ServiceExecuter
                 pipeClient.Close();
             }
         }
-        private void ExectuteProgram(string filename, string args)
+        private void ExecuteProgram(string filename, string args)
         {
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.FileName = filename;
@@ -100,9 +99,9 @@ namespace ServiceExecuter
             startInfo.RedirectStandardError = false;
             startInfo.RedirectStandardOutput = false;
             // Held in a static field so that OnStop can end the same process.
-            p = new Process();
-            p.StartInfo = startInfo;
-            p.Start();
+            process = new Process();
+            process.StartInfo = startInfo;
+            process.Start();
         }
 
         protected override void Dispose(bool disposing)

@@ -19,13 +19,12 @@ namespace Plugin.FileRename
         /// <returns>Information about the plugin</returns>
         public override ProgInfo Info()
         {
-            ProgInfo ret = new ProgInfo
+            return new ProgInfo
             {
                 Description = "Renames a recording",
                 Name = "File rename",
                 Version = Assembly.GetExecutingAssembly().GetName().Version.ToString()
             };
-            return ret;
         }
 
         /// <summary>
@@ -48,45 +47,44 @@ namespace Plugin.FileRename
             {
                 if (File.Exists(finalFilename))
                 {
-                    string filename = System.IO.Path.GetFileName(finalFilename);
-                    string dir      = System.IO.Path.GetDirectoryName(finalFilename);
+                    string dir = System.IO.Path.GetDirectoryName(finalFilename);
 
                     Settings settings = new Settings();
-                    string nf = settings.NewFilename;
+                    string newFilename = settings.NewFilename;
                     // The pattern is expanded against the full original path, then placed in the
                     // recording's own folder, so the rename never moves the file elsewhere.
-                    nf = Maintenance.ExpandVariable.Expand(nf, finalFilename);
+                    newFilename = Maintenance.ExpandVariable.Expand(newFilename, finalFilename);
                     // Without a pattern (none saved) the recording keeps its name.
-                    if (nf == "") return;
-                    nf = Path.Combine(dir, nf);
-                    if (File.Exists(nf))
+                    if (newFilename == "") return;
+                    newFilename = Path.Combine(dir, newFilename);
+                    if (File.Exists(newFilename))
                     {
                         // A target that is the recording itself is never deleted.
-                        if (settings.OverWrite && nf != finalFilename)
+                        if (settings.OverWrite && newFilename != finalFilename)
                         {
                             // The existing file is deleted before the move because File.Move
                             // throws when the destination exists; if the move then fails, the old
                             // target is already gone.
-                            File.Delete(nf);
-                            File.Move(finalFilename, nf);
-                            LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, nf));
+                            File.Delete(newFilename);
+                            File.Move(finalFilename, newFilename);
+                            LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, newFilename));
                             // Writing back through the ref parameter hands the new path to the
                             // caller; on any skipped branch the caller keeps the original name.
-                            finalFilename = nf;
+                            finalFilename = newFilename;
                         }
                         else
                         {
                             // Without OverWrite the recording is left under its original name and
                             // only a warning is logged.
-                            LogManager.Instance.LogMessage("WARNING", string.Format("[Plugin.FileRename] File already exist {0}", nf));
+                            LogManager.Instance.LogMessage("WARNING", string.Format("[Plugin.FileRename] File already exist {0}", newFilename));
 
                         }
                     }
                     else
                     {
-                        File.Move(finalFilename, nf);
-                        LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, nf));
-                        finalFilename = nf;
+                        File.Move(finalFilename, newFilename);
+                        LogManager.Instance.LogMessage("INFO", string.Format("[Plugin.FileRename] File {0} renamed to {1}", finalFilename, newFilename));
+                        finalFilename = newFilename;
                     }
                 }
             }
